@@ -1,0 +1,28 @@
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc;
+using Framework.Core.Controller;
+using Framework.Core.Auth;
+
+namespace Framework.Core.Acc;
+
+[ApiController]
+[Route("[controller]")]
+[DynamicController]
+public class UserController : ControllerBase {
+    private readonly IUserService _userService;
+
+    public UserController(IUserService userService) {
+        _userService = userService;
+    }
+
+    [HttpGet("get")]
+    [DynamicAuthorize]
+    public async Task<ActionResult<UserDTO>> Get(int id) {
+        try {
+            var c = await _userService.GetUserAsync(id);
+            return c;
+        } catch {
+            return BadRequest("User not found");
+        }
+    }
+}

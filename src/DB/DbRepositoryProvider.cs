@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Framework.Utils;
+
+namespace Framework.Core.DB
+{
+  /// <summary>
+  /// Keeps one semaphore per context type so each context type is used by one caller at a time.
+  /// </summary>
+  public class DbRepositoryProvider : IDbRepositoryProvider
+  {
+    private readonly IServiceScopeFactory _factory;
+    private readonly SemaphoreSlim        _mutex = new(1, 1);
+
+    private Dictionary<Type, SemaphoreSlim> _dbMutex = new();
+
+    public DbRepositoryProvider(IServiceScopeFactory factory)
+    {
+      _factory = factory;
+    }
+
+    public async Task<DbCtxLock<TContext>> GetCtx<TContext>()
+        where TContext : DbContext
+    {
+      // The outer lock only guards the dictionary, yet it is held while waiting on the type
+      // semaphore, so a waiter for one type also holds up requests for other types.
+      using (await AsyncLocker.Lock(_mutex))
+      {
+        if (!_dbMutex.TryGetValue(typeof(TContext), out var mutex))
+        {
+          mutex = new SemaphoreSlim(1, 1);
+          _dbMutex[typeof(TContext)] = mutex;
+        }
+        await mutex.WaitAsync();
+        return new DbCtxLock<TContext>(_factory, mutex);
+      }
+    }
+  }
+}

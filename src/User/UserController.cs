@@ -1,0 +1,35 @@
+using System.Security.Claims;
+using Framework.Core.Auth;
+using Framework.Core.Controller;
+using Microsoft.AspNetCore.Cors;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Framework.Core.User
+{
+    [ApiController]
+    [Route("[controller]")]
+    [DynamicController]
+    public class UserController : ControllerBase
+    {
+        private readonly IUserService _userService;
+
+        public UserController(IUserService userService) { _userService = userService; }
+
+
+#pragma warning disable ASP0015 // Suggest using Route Group Builder
+        [HttpGet("get")]
+        [DynamicAuthorize()]
+        public async Task<ActionResult<UserDTO>> Get(int id)
+        {
+            try
+            {
+                var retVal = await _userService.GetUserAsync(id);
+                return retVal;
+            }
+            catch
+            {
+                return BadRequest("User not found");
+            }
+        }
+    }
+}

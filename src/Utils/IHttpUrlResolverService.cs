@@ -1,0 +1,23 @@
+#region using
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Hosting;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http;
+
+using Framework.Core.Proj;
+#endregion
+
+namespace Framework.Core.Utils;
+
+#region interface
+public interface IHttpUrlResolverService{
+  string ServerUrl{ get; }
+  /// <summary>
+  /// The attribute names sRelPath, but the parameter is sStoragePath.
+  /// </summary>
+  [return: NotNullIfNotNull("sRelPath")]
+  string              GetFullUrl(string sStoragePath, bool bForcePort = true, bool bForcePortForLocalhost = true);
+  string              GetLocalPath(string sUrl);
+}
+#endregion

@@ -1,0 +1,75 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using System.Globalization;
+
+namespace Framework.Core.Utils
+{
+    public static class ImageMap
+    {
+        private const string StaticFileRedirector = "~/P:";
+        private const int CacheMaxAge = 600;
+
+        /// <summary>
+        /// *** CALL AFTER UseStaticFiles just in case ***
+        /// </summary>
+        public static void UseStaticImageRedirector(this IApplicationBuilder app)
+        {
+            app.MapWhen(
+            (ctx) =>
+            {
+                if (!ctx.Request.Path.HasValue)
+                    return false;
+
+                var res = ExtractPort(ctx.Request.Path.Value);
+                if (res.port == null)
+                    return false;
+
+                return true;
+            },
+            (o) =>
+            {
+                o.Run(async ctx =>
+                {
+                    var res = ExtractPort(ctx.Request.Path.Value!);
+                    using (HttpClient client = new())
+                    {
+                        try
+                        {
+                            string url = $"http://localhost:{res.port}" + res.file;
+                            byte[] strm = await client.GetByteArrayAsync(url);
+
+                            ctx.Response.ContentType = "image/png";
+                            ctx.Response.Headers.Append("Cache-Control", $"public, max-age={CacheMaxAge}");
+                            await ctx.Response.BodyWriter.WriteAsync(strm);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                });
+            });
+        }
+
+        private static (string? port, string? file) ExtractPort(string sPath) // e.g. /was/be/~/P:5100/file-path.jpg
+        {
+            if (string.IsNullOrEmpty(sPath))
+                return (null, null);
+
+            int iPref = sPath.IndexOf(StaticFileRedirector);
+            if (iPref < 0)
+                return (null, null);
+
+            int nolen = sPath.IndexOf('/', iPref + StaticFileRedirector.Length);
+            if (nolen < 0)
+                return (null, null);
+
+            string sPort = sPath.Substring(iPref + StaticFileRedirector.Length, nolen - iPref - StaticFileRedirector.Length);
+            string sFile = sPath.Substring(nolen);
+
+            if (!ushort.TryParse(sPort, NumberStyles.None, CultureInfo.InvariantCulture, out _))
+                return (null, null);
+
+            return (sPort, sFile);
+        }
+    }
+}
