@@ -72,7 +72,7 @@ public class AuthStateProvider : AuthenticationStateProvider, ITokenProvider {
     internal async Task<UserDTO?> GetUser() {
         var principal = await GetPrincipal();
         UserDTO? res = principal != null
-            ? UserDTO.Create(principal.Claims)
+            ? UserDTO.Create<UserDTO>(principal.Claims)
             : null;
         return res;
     }

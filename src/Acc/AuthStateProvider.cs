@@ -60,6 +60,12 @@ namespace Framework.Core.Acc {
             var sToken = await GetToken(true);
             if (sToken == null) return null;
             (var principal, _) = await _keyFactory.ValidateAsync(sToken, _sIssuer, null, null, true);
+            if (principal == null && sToken == _sTokenCache) {
+                // the cached token may have been replaced in the cookie meanwhile
+                var sCookieToken = await ReadToken(true);
+                if (sCookieToken != null && sCookieToken != sToken)
+                    (principal, _) = await _keyFactory.ValidateAsync(sCookieToken, _sIssuer, null, null, true);
+            }
             return principal;
         }
         private async Task<AuthenticationState> BuildAuthState() {

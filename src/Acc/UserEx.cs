@@ -29,14 +29,14 @@ public static class UserEx {
         services.AddScoped<IUserService<T, TDTO>, TSRV>();
         services.AddScoped<IUserServiceBase>(x => x.GetService<IUserService<T, TDTO>>());
         services.AddBrowserCookie();
-        if (bUseController) DynamicControllerProvider.Register<UserController<T, TDTO>>();
+        if (bUseController) DynamicControllerProvider.Register<UserController<T, TDTO>>("User");
     }
 
     public static void UseUserAuth(this WebApplication app) {
         app.UseAuthentication().UseAuthorization();
     }
     public static void RegisterUserControllerAuth(this IServiceCollection services, params string[] roles) {
-        DynamicAuthorizeProvider.RegisterAPIAuth(typeof(UserController<,>).Name, "Get", roles);
+        DynamicAuthorizeProvider.RegisterAPIAuth(nameof(UserController), "Get", roles);
     }
 
     public static string? EncryptPassword(string? sPassword) {

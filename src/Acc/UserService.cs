@@ -87,7 +87,7 @@ public class UserService<T, TDTO> : IUserService<T, TDTO>, IUserServiceBase wher
 				usr = await GetUserAsync(usr.Id);
 				await UserChangedAsync(usr);
 			}
-			else if (await _auth.GetToken() != null)
+			else if (await _auth.GetToken(false) != null)
 			{
 				try
 				{
@@ -264,14 +264,14 @@ public class UserService<T, TDTO> : IUserService<T, TDTO>, IUserServiceBase wher
 			if (string.IsNullOrEmpty(req.PictureUrl))
 			{
 				if (!string.IsNullOrEmpty(usr.PictureUrl))
-					await _fileStorage.DeleteFile(usr.PictureUrl, FileContainer);
+					await _fileStorage.DeleteFile(usr.PictureUrl, FileContainer, true);
 			}
 			else
 			{
 				if (string.IsNullOrEmpty(usr.PictureUrl))
-					req.PictureUrl = await _fileStorage.SaveNewFileAsync(streamImg!, "jpg", FileContainer);
+					req.PictureUrl = await _fileStorage.SaveNewFileAsync(streamImg!, "jpg", FileContainer, true);
 				else
-					req.PictureUrl = await _fileStorage.EditFileAsync(streamImg!, usr.PictureUrl, FileContainer);
+					req.PictureUrl = await _fileStorage.EditFileAsync(streamImg!, usr.PictureUrl, FileContainer, true);
 			}
 		}
 

@@ -44,12 +44,12 @@ public interface IKeyFactory{
   /// Takes a refresh token plus the request IP and returns a new access token together with a new
   /// refresh token.
   /// </summary>
-  Task<(string token, string sRefreshToken)> RefreshTokenAsync(string sRefreshToken, string sReqIP);
+  Task<(string? sToken, string? sRefreshToken)> RefreshTokenAsync(string sRefreshToken, string sReqIP);
   /// <summary>
   /// onKeyResolver receives two strings and returns the key DTO; when it is null, key lookup is up
   /// to the implementation.
   /// </summary>
-  Task<(ClaimsPrincipal principal, bool bIsNearExpiry)> ValidateAsync(string sToken, string sIssuer, string? sAudience = null, Func<string, string, Task<RSAKeyDTO>>? onKeyResolver = null, bool bValidateSigningKey = true);
+  Task<(ClaimsPrincipal? principal, bool bExpired)> ValidateAsync(string sToken, string sIssuer, string? sAudience = null, Func<string, string, Task<RSAKeyDTO>>? onKeyResolver = null, bool bValidateSigningKey = true);
 }
 
 public interface ITokenProvider{

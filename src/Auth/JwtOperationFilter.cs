@@ -62,7 +62,7 @@ public class JwtOperationFilter : IOperationFilter
             {
                 new OpenApiSecurityRequirement
                 {
-                    [new OpenApiSecuritySchemeReference("Bearer")] = new List<string>()
+                    [new OpenApiSecuritySchemeReference("Bearer", context.Document)] = new List<string>()
                 }
             };
         }

@@ -105,12 +105,13 @@ namespace Framework.Core.Controller
       if (sRoute != null)
       {
         controller.ControllerName = sRoute;
-        // Fills the first selector without an attribute route, or adds a new one, so existing
-        // attribute routes stay.
+        // Fills the first selector without an attribute route, or adds a new one unless an
+        // attribute route already takes the route through [controller], so existing attribute
+        // routes stay.
         var selector = controller.Selectors.FirstOrDefault(x => x.AttributeRouteModel == null);
         if (selector != null)
           selector.AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(sRoute));
-        else
+        else if (!controller.Selectors.Any(x => x.AttributeRouteModel!.Template?.Contains("[controller]") == true))
         {
           controller.Selectors.Add(new SelectorModel()
                                    {

@@ -26,18 +26,19 @@ namespace Framework.Core.DB
     public async Task<DbCtxLock<TContext>> GetCtx<TContext>()
         where TContext : DbContext
     {
-      // The outer lock only guards the dictionary, yet it is held while waiting on the type
-      // semaphore, so a waiter for one type also holds up requests for other types.
+      // The outer lock only guards the dictionary; the wait on the type semaphore happens after
+      // it is released, so a waiter for one type does not hold up requests for other types.
+      SemaphoreSlim? mutex;
       using (await AsyncLocker.Lock(_mutex))
       {
-        if (!_dbMutex.TryGetValue(typeof(TContext), out var mutex))
+        if (!_dbMutex.TryGetValue(typeof(TContext), out mutex))
         {
           mutex = new SemaphoreSlim(1, 1);
           _dbMutex[typeof(TContext)] = mutex;
         }
-        await mutex.WaitAsync();
-        return new DbCtxLock<TContext>(_factory, mutex);
       }
+      await mutex.WaitAsync();
+      return new DbCtxLock<TContext>(_factory, mutex);
     }
   }
 }

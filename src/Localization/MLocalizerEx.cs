@@ -56,10 +56,9 @@ public static class MLocalizerEx {
 
         services.AddScoped<IMLocalizer, MLocalizer>();
 
-        // Automatically set UICultures
-        string[] arSupportedCultures = arItems.Select(x => x.Culture).Distinct().ToArray();
-        // Supported cultures come only from existing .lng files; their order follows the file
-        // listing.
+        // Automatically set UICultures: the texts' own language first, as the default, then the
+        // cultures of the .lng files in file-listing order.
+        string[] arSupportedCultures = arItems.Select(x => x.Culture).Prepend(MLocalizerMgr.DefaultCulture).Distinct().ToArray();
         AddMLocalization(services, arSupportedCultures: arSupportedCultures, sCookieName: sCookieName);
     }
 

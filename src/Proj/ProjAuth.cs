@@ -72,15 +72,16 @@ public class ProjAuthHandler : AuthorizationHandler<RolesAuthorizationRequiremen
     {
         if (context.User == null) return Task.CompletedTask;
 
-        string? sUri = _navMgr?.Uri;
+        string? sUri;
         string? sCookie = null;
         if (_httpCtxAccessor.HttpContext != null) //when not via SignalR Hub
         {
             HttpRequest req = _httpCtxAccessor.HttpContext.Request;
-            // Only fills the URI when NavigationManager gave none.
-            sUri ??= $"{req.Path}{req.QueryString}"; //WSS on https have no HttpContext
+            sUri = $"{req.Path}{req.QueryString}";
             sCookie = req.Cookies[ProjAuth.CurProjKey]; //getting from cookie!
         }
+        else
+            sUri = _navMgr?.Uri; //WSS on https have no HttpContext
 
         // A non-positive result means no project was determined, and project-prefixed requirements
         // are then checked unchanged.

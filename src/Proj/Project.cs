@@ -17,7 +17,7 @@ public class Project : IDTOConvertable
     /// <summary>
     /// External User this app belongs to
     /// </summary>
-    public User? Owner { get; set; } = null;
+    public Acc.User? Owner { get; set; } = null;
    
     public virtual void OnDTOConvert(object trg, DTOConverter ctx)
     {

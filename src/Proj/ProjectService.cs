@@ -121,8 +121,6 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>
             throw new RestException("Owner", "User not found");
         proj.Owner = usr;
 
-        await OnAddPremissionAsync(proj);
-
         using (var ctx = await _dbRepo.GetCtx())
         {
             await SimulatedLatency.Wait();
@@ -131,6 +129,10 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>
 
             ctx.DB.Update(proj.Owner);
             ctx.DB.Add(proj);
+            await ctx.DB.SaveChangesAsync();
+
+            // the permission names the project id, known only once the project is saved
+            await OnAddPremissionAsync(proj);
             await ctx.DB.SaveChangesAsync();
         }
 

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Enumeration;
 using System.Text;
 using System.Security.Cryptography;
 using System.Security.Claims;
@@ -14,6 +13,7 @@ using Framework.Core.Utils;
 using Framework.Core.Logger;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 
 namespace Framework.Core.User
 {

@@ -26,7 +26,7 @@ namespace Framework.Core.Utils
                     _cache = new();
             }
 
-            string sValue = value.ToString();
+            string? sValue = value?.ToString();
             if (sValue == null)
                 sValue = string.Empty;
 
@@ -164,6 +164,9 @@ namespace Framework.Core.Utils
     public static class BrowserCookieEx
     {
         public static void AddBrowserCookie(this IServiceCollection services)
-            => services.AddScoped<IBrowserCookie, BrowserCookie>();
+        {
+            services.AddHttpContextAccessor();
+            services.AddScoped<IBrowserCookie, BrowserCookie>();
+        }
     }
 }

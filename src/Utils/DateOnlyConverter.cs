@@ -19,7 +19,7 @@ namespace Framework.Core.Utils
         public override DateOnly Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
         {
             string? sText = reader.GetString();
-            return DateOnly.Parse(sText);
+            return DateOnly.ParseExact(sText!, _sFormat);
         }
 
         public override void Write(System.Text.Json.Utf8JsonWriter writer, DateOnly value, System.Text.Json.JsonSerializerOptions options)

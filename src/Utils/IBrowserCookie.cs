@@ -17,7 +17,7 @@ public interface IBrowserCookie{
   Task SetValueAsync(Cookie       cookie);
   Task<bool> HasValueAsync(string sKey);
 
-  Task<(string Key, string Value)[]> GetAllAsync();
+  Task<(string key, string value)[]> GetAllAsync();
 
   Task<string?> GetStringAsync(string sKey);
   /// <summary>

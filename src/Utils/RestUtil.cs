@@ -163,10 +163,10 @@ namespace Framework.Core.Utils
 			{
 				using (await AsyncLocker.Lock(_mutex))
 				{
-					// The new single-mode client is never added to _clients, so the list stays
-					// empty and each call creates another.
-					RestClient client = _clients.Any() ? _clients.First() : new(_rootUrl, JsonOptions) { Owner = this };
-					return client;
+					// The first single-mode client is kept in _clients and shared by every call.
+					if (!_clients.Any())
+						_clients.Add(new(_rootUrl, JsonOptions) { Owner = this });
+					return _clients.First();
 				}
 			}
 			else

@@ -1,0 +1,7 @@
+namespace Framework.Core.User
+{
+    public interface IUserService
+    {
+        Task<UserDTO?> GetUserAsync(int nId);
+    }
+}
