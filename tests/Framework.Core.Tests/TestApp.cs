@@ -83,7 +83,7 @@ public static class TestApp
     }
 
     /// <summary>Starts the app on 127.0.0.1 at a free port.</summary>
-    public static async Task<HttpClient> StartAsync(this WebApplication app)
+    public static async Task<HttpClient> ServeAsync(this WebApplication app)
     {
         await app.StartAsync();
         return new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
