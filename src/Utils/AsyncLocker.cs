@@ -14,8 +14,6 @@ public static class AsyncLocker
 
     private sealed class Releaser(SemaphoreSlim mutex) : IDisposable
     {
-        private SemaphoreSlim? _mutex = mutex;
-
-        public void Dispose() => Interlocked.Exchange(ref _mutex, null)?.Release();
+        public void Dispose() => mutex.Release();
     }
 }
