@@ -37,6 +37,15 @@ public class ProjectTests
         Assert.Equal(alpha.Id, projects.Current?.Id);
         Assert.Equal(alpha.Id, await scope.Cookies().GetValueAsync<int>(ProjAuth.CurProjKey));
 
+        var edit = (await projects.GetProjectAsync(alpha.Id))!;
+        edit.Name = "alpha2";
+        edit.Description = "first";
+        await projects.EditAsync(edit);
+        Assert.Equal(("alpha2", "first"), (projects.Current?.Name, projects.Current?.Description));
+        Assert.Equal("alpha2", (await projects.GetProjectAsync(alpha.Id))!.Name);
+        edit.Name = "";
+        await Assert.ThrowsAsync<Utils.RestException>(() => projects.EditAsync(edit));
+
         await projects.DeleteAsync(alpha.Id);
         Assert.Equal($"P:{beta.Id}.PX", await Permissions());
         Assert.Null(projects.Current);
