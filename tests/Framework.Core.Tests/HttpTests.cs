@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Text.Json;
 using Framework.Core.Acc;
@@ -83,15 +82,8 @@ public sealed class HttpFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await App.DisposeAsync();
 
-    public async Task<HttpResponseMessage> GetAsync(string sUrl, string? sBearer = null, string? sCookie = null)
-    {
-        var req = new HttpRequestMessage(HttpMethod.Get, sUrl);
-        if (sBearer != null)
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sBearer);
-        if (sCookie != null)
-            req.Headers.Add("Cookie", sCookie);
-        return await Client.SendAsync(req);
-    }
+    public Task<HttpResponseMessage> GetAsync(string sUrl, string? sBearer = null, string? sCookie = null)
+        => Client.GetAsync(sUrl, sBearer, sCookie);
 }
 
 public class HttpTests(HttpFixture fx) : IClassFixture<HttpFixture>
@@ -162,15 +154,7 @@ public class HttpTests(HttpFixture fx) : IClassFixture<HttpFixture>
         string sForeign = await foreignKeys.BuildTokenAsync(TestApp.Issuer, [new Claim(ClaimTypes.Name, "visitor")], 1);
 
         async Task<string> Me(string? sBearer, string? sCookie = null)
-        {
-            var req = new HttpRequestMessage(HttpMethod.Get, "/me");
-            if (sBearer != null)
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sBearer);
-            if (sCookie != null)
-                req.Headers.Add("Cookie", sCookie);
-            var res = await client.SendAsync(req);
-            return res.IsSuccessStatusCode ? await res.Content.ReadAsStringAsync() : res.StatusCode.ToString();
-        }
+            => await (await client.GetAsync("/me", sBearer, sCookie)).Content.ReadAsStringAsync();
         Assert.Equal("kim", await Me(null, "PT=" + await app.LoginAsync("kim")));
         Assert.Equal("visitor", await Me(sForeign));
         Assert.Equal("anonymous", await Me(null));

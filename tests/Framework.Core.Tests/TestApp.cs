@@ -89,6 +89,16 @@ public static class TestApp
         return new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
     }
 
+    public static async Task<HttpResponseMessage> GetAsync(this HttpClient client, string sUrl, string? sBearer, string? sCookie = null)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Get, sUrl);
+        if (sBearer != null)
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sBearer);
+        if (sCookie != null)
+            req.Headers.Add("Cookie", sCookie);
+        return await client.SendAsync(req);
+    }
+
     public static void AddUser(this WebApplication app, string sName, string? sPermissions = null)
         => app.Services.SeedDb<TestDb>(db => db.Add(new Acc.User { Name = sName, Password = UserEx.EncryptPassword("pw"), Permissions = sPermissions }));
 
