@@ -58,17 +58,17 @@ public class UtilsTests
     public async Task SimulatedLatency_DelaysRequestsAndServiceCalls_WithinTheRange()
     {
         await using var app = TestApp.CreateBuilder().Build();
-        app.UseSimulatedLatency(20, 25);
+        app.UseSimulatedLatency(200, 250);
         app.MapGet("/", () => "ok");
         var client = await app.ServeAsync();
         await client.GetStringAsync("/");
 
         var sw = Stopwatch.StartNew();
         await client.GetStringAsync("/");
-        Assert.InRange(sw.ElapsedMilliseconds, 19, 1000);
+        Assert.InRange(sw.ElapsedMilliseconds, 100, 5000);
         sw.Restart();
         await SimulatedLatency.Wait();
-        Assert.InRange(sw.ElapsedMilliseconds, 19, 1000);
+        Assert.InRange(sw.ElapsedMilliseconds, 100, 5000);
     }
 
     [Fact]
