@@ -61,7 +61,6 @@ public sealed class SmtpStub : IDisposable
             switch (arParts.FirstOrDefault()?.ToUpperInvariant())
             {
                 case "EHLO":
-                case "HELO":
                     await writer.WriteLineAsync("250-localhost");
                     if (!bTls)
                         await writer.WriteLineAsync("250-STARTTLS");
@@ -99,14 +98,6 @@ public sealed class SmtpStub : IDisposable
                     lock (Messages)
                         Messages.Add(new Message(sFrom, to.ToArray(), data.ToString()));
                     await writer.WriteLineAsync("250 OK queued");
-                    break;
-                case "RSET":
-                    sFrom = null;
-                    to.Clear();
-                    await writer.WriteLineAsync("250 OK");
-                    break;
-                case "NOOP":
-                    await writer.WriteLineAsync("250 OK");
                     break;
                 case "QUIT":
                     await writer.WriteLineAsync("221 Bye");
