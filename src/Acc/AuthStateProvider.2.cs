@@ -33,6 +33,8 @@ public class AuthStateProvider : AuthenticationStateProvider, ITokenProvider {
         } else {
             _sTokenCache = null;
             _sRefreshTokenCache = null;
+            await _browserCookie.RemoveAsync("PT");
+            await _browserCookie.RemoveAsync("RT");
         }
         var authState = BuildAuthState();
         NotifyAuthenticationStateChanged(authState);

@@ -201,7 +201,7 @@ public class UserService : IUserService {
                 usr.Name = req.Name;
             }
             string sReqPsw = EncryptPassword(req.Password);
-            if (!string.Equals(usr.Password, sReqPsw)) {
+            if (sReqPsw != null && !string.Equals(usr.Password, sReqPsw)) {
                 bChanged = true;
                 usr.Password = sReqPsw;
             }

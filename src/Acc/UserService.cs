@@ -292,8 +292,9 @@ public class UserService<T, TDTO> : IUserService<T, TDTO>, IUserServiceBase wher
 				usr.Name = req.Name;
 			}
 
+			// a request without a password keeps the stored one
 			var sPassEncode = UserEx.EncryptPassword(req.Password);
-			if (!string.Equals(usr.Password, sPassEncode))
+			if (sPassEncode != null && !string.Equals(usr.Password, sPassEncode))
 			{
 				bChanged = true;
 				usr.Password = sPassEncode;

@@ -49,8 +49,8 @@ public class JwtAuthenticationHandler : AuthenticationHandler<JwtAuthenticationS
             var item = keySrcId != null ? options.KeyIssuersApi.FirstOrDefault(x => x.Id == keySrcId) : options.KeyIssuersApi.FirstOrDefault();
             if (item == null) return null;
 
-            // Requête HTTP en version async
-            string url = IO.Path.Combine(item.Api, keyId);
+            // Requête HTTP en version async; the key id is one escaped segment below the api
+            string url = IO.Path.Combine(item.Api, Uri.EscapeDataString(keyId));
             // A new HttpClient per key fetch; any network or JSON error is swallowed and reported
             // as no key.
             using (var client = new HttpClient())

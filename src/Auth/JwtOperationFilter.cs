@@ -55,8 +55,8 @@ public class JwtOperationFilter : IOperationFilter
         if (requiredScopes.Any() || requiredRoles.Any() || refreshPermissions.Any())
         {
             operation.Responses ??= new OpenApiResponses();
-            operation.Responses.Add("401", new OpenApiResponse { Description = "Unauthorized" });
-            operation.Responses.Add("403", new OpenApiResponse { Description = "Forbidden" });
+            operation.Responses.TryAdd("401", new OpenApiResponse { Description = "Unauthorized" });
+            operation.Responses.TryAdd("403", new OpenApiResponse { Description = "Forbidden" });
 
             operation.Security = new List<OpenApiSecurityRequirement>
             {

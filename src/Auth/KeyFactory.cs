@@ -43,7 +43,7 @@ public class KeyFactory : IKeyFactory
             fRSAExpHour = fExpHour;
 
         DateTime curTime = DateTime.UtcNow;
-        DateTime tokenExpTime = curTime.AddHours(2 * fExpHour);
+        DateTime tokenExpTime = curTime.AddHours(fExpHour);
 
         string keyId;
         using (await AsyncLocker.Lock(_mutex))
@@ -149,7 +149,9 @@ public class KeyFactory : IKeyFactory
             throw new RestException(TokenExceptionKey, "Invalid token");
         }
 
-        RefreshKeyItem? oldKey = _refreshTokens.FirstOrDefault(x => x.Token == sRefreshToken);
+        RefreshKeyItem? oldKey;
+        lock (_refreshTokens)
+            oldKey = _refreshTokens.FirstOrDefault(x => x.Token == sRefreshToken);
 
         if (oldKey == null)
         {
@@ -330,23 +332,26 @@ public class KeyFactory : IKeyFactory
             CreatedByIP = sReqIP
         };
         
-        _refreshTokens.Add(newKey);
-        
-        var victims = _refreshTokens.Where(obj => (obj.CanDispose(_nRefreshTTLDays))).ToList();
-
-        foreach (var victim in victims)
+        lock (_refreshTokens)
         {
-            _refreshTokens.Remove(victim);
-            
-            if (victim.ReplacedBy != null)
+            _refreshTokens.Add(newKey);
+
+            var victims = _refreshTokens.Where(obj => (obj.CanDispose(_nRefreshTTLDays))).ToList();
+
+            foreach (var victim in victims)
             {
-                victim.ReplacedBy.PreviousKey = null;
-                victim.ReplacedBy = null;
-            }
-            if (victim.PreviousKey != null)
-            {
-                victim.PreviousKey.ReplacedBy = null;
-                victim.PreviousKey = null;
+                _refreshTokens.Remove(victim);
+
+                if (victim.ReplacedBy != null)
+                {
+                    victim.ReplacedBy.PreviousKey = null;
+                    victim.ReplacedBy = null;
+                }
+                if (victim.PreviousKey != null)
+                {
+                    victim.PreviousKey.ReplacedBy = null;
+                    victim.PreviousKey = null;
+                }
             }
         }
 

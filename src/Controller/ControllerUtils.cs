@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
@@ -23,8 +24,9 @@ namespace Framework.Core.Controller
                 sRetVal = ((string)ctx.Request.Headers[XFwdFor])?
                           .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                           .LastOrDefault();
-            // IPv6 is the fallback only where mapping to IPv4 gives null.
-            sRetVal = sRetVal ?? ctx.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+            // IPv4 and IPv4-mapped addresses are given as IPv4; other IPv6 addresses as they are.
+            if (remoteIp?.AddressFamily == AddressFamily.InterNetwork || remoteIp?.IsIPv4MappedToIPv6 == true)
+                sRetVal = sRetVal ?? remoteIp.MapToIPv4().ToString();
             sRetVal = sRetVal ?? ctx.Connection.RemoteIpAddress?.MapToIPv6().ToString();
             return sRetVal;
         }

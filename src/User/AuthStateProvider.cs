@@ -43,6 +43,8 @@ namespace Framework.Core.User
             {
                 _sTokenCache = null;
                 _sRefreshTokenCache = null;
+                await _browserCookie.RemoveAsync("PT");
+                await _browserCookie.RemoveAsync("RT");
             }
 
             NotifyAuthenticationStateChanged(BuildAuthState());

@@ -250,9 +250,9 @@ namespace Framework.Core.User
                     usr.Name = req.Name;
                 }
 
-                //generate a hash
+                //generate a hash; a request without a password keeps the stored one
                 var sReqPsw = EncryptPassword(req.Password);
-                if (!string.Equals(usr.Password, sReqPsw))
+                if (sReqPsw != null && !string.Equals(usr.Password, sReqPsw))
                 {
                     bChanged = true;
                     usr.Password = sReqPsw;

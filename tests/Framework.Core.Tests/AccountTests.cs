@@ -113,6 +113,11 @@ public class AccountTests
         Assert.StartsWith("usr/", row.PictureUrl);
         Assert.Equal(png, File.ReadAllBytes(Path.Combine(app.Environment.WebRootPath, row.PictureUrl!)));
         Assert.Equal("dan2", users.Current?.Name);
+        // a user as read back carries no password, and editing it keeps the stored one
+        var read = (await users.GetUserAsync(row.Id))!;
+        read.Email = "dan2@example.org";
+        await users.EditAsync(read);
+        Assert.Equal(UserEx.EncryptPassword("new"), (await users.GetUserModelAsync(row.Id))!.Password);
         await Assert.ThrowsAsync<RestException>(() => users.EditAsync(new UserDTO { Id = row.Id, Name = "" }));
         await Assert.ThrowsAsync<RestException>(() => users.EditAsync(new UserDTO { Id = 999, Name = "x" }));
     }

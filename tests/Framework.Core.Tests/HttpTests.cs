@@ -20,6 +20,7 @@ public class RolesController : ControllerBase
 {
     [HttpGet("byrole")]
     [AuthorizeByRole("admin")]
+    [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     public string ByRole() => "ok";
 
     [HttpGet("dyn")]

@@ -1,3 +1,4 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using Framework.Core.Auth;
 using Framework.Core.Utils;
@@ -15,8 +16,11 @@ public class JwtTests
     {
         var keys = TestApp.CreateBuilder().Build().Services.GetRequiredService<IKeyFactory>();
 
-        var (principal, bExpired) = await keys.ValidateAsync(await keys.BuildTokenAsync(TestApp.Issuer, Claims, 1), TestApp.Issuer);
+        string sHourToken = await keys.BuildTokenAsync(TestApp.Issuer, Claims, 1);
+        var (principal, bExpired) = await keys.ValidateAsync(sHourToken, TestApp.Issuer);
         Assert.Equal("hal", principal?.Identity?.Name);
+        // it lasts the hour asked for
+        Assert.InRange(new JwtSecurityTokenHandler().ReadJwtToken(sHourToken).ValidTo, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
         Assert.True(principal!.IsInRole("admin"));
         Assert.False(bExpired);
 
