@@ -87,10 +87,10 @@ namespace Framework.Core.DB
         else
         {
           // Collections are matched by position, not by key: item n of the source is compared with
-          // item n of the target list.
-          if (valS is not string && valS is IEnumerable)
+          // item n of the target list. A null source collection removes every target item.
+          if ((valS ?? valT) is not string && (valS ?? valT) is IEnumerable)
           {
-            var itS = ((IEnumerable) valS).GetEnumerator();
+            var itS = ((IEnumerable) (valS ?? Array.Empty<object>())).GetEnumerator();
             if (valT is IList listT)
             {
               var itT      = 0;
@@ -165,6 +165,15 @@ namespace Framework.Core.DB
                 listT.RemoveAt(itT);
                 _changed.Add(trgObj);
               }
+            }
+            else if (valT == null)
+            {
+              // A missing target collection takes the source items.
+              tInfoT.SetValue(trgObj, valS);
+              foreach (var itemS in (IEnumerable) valS!)
+                if (itemS != null && IsDefaultPKValue(GetPrimaryKeyValue(itemS)))
+                  _added.Add(itemS);
+              _changed.Add(trgObj);
             }
             else
             {

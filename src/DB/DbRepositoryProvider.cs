@@ -38,7 +38,16 @@ namespace Framework.Core.DB
         }
       }
       await mutex.WaitAsync();
-      return new DbCtxLock<TContext>(_factory, mutex);
+      try
+      {
+        return new DbCtxLock<TContext>(_factory, mutex);
+      }
+      catch
+      {
+        // the lock never came to be, so its semaphore is given back here
+        mutex.Release();
+        throw;
+      }
     }
   }
 }

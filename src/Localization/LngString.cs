@@ -69,9 +69,9 @@ public class LngString {
         return true;
     }
     /// <summary>
-    /// Hash is by dictionary reference, so equal instances can hash differently.
+    /// Hash of the key/value pairs regardless of order, so equal instances hash alike.
     /// </summary>
     public override int GetHashCode() {
-        return Items.GetHashCode();
+        return Items.Aggregate(0, (nHash, x) => nHash ^ HashCode.Combine(x.Key, x.Value));
     }
 }

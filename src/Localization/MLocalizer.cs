@@ -32,8 +32,9 @@ internal class MLocalizer : IMLocalizer {
     public string? GetS(string sEngString, params object[] args) {
         string? arg = GetRaw(sEngString);
         if (arg == null) { return null; }
-        // Format throws if the translation has more placeholders than args given.
-        return new string(string.Format(arg, args).AsSpan());
+        // Without args the text is taken as it is; Format throws if the translation has more
+        // placeholders than args given.
+        return new string((args.Length == 0 ? arg : string.Format(arg, args)).AsSpan());
     }
     [return: NotNullIfNotNull(nameof(lngString))]
     public string? Get(LngString? lngString) => _locMgr.Get(lngString!);

@@ -87,9 +87,9 @@ public static class MLocalizerEx {
 
         // Getting Culture from Filename end e.g. "Filename_de-DE.lng"
         x.Culture = Path.GetFileNameWithoutExtension(sFile);
-        // Culture is the part after the first underscore, e.g. "App_de-DE.lng" gives "de-DE";
+        // Culture is the part after the last underscore, e.g. "App_de-DE.lng" gives "de-DE";
         // without one the whole name is used.
-        int n = x.Culture.IndexOf('_');
+        int n = x.Culture.LastIndexOf('_');
         x.Culture = (n >= 0) ? x.Culture.Substring(n + 1) : x.Culture;
 
         return x;

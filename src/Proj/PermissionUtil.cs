@@ -43,10 +43,10 @@ namespace Framework.Core.Proj
 			int nProjId = 0;
 			string sPerm = null;
 
-			if (sPermission.StartsWith("P:") == true)
+			// Only a dotted entry is split, so a dot-less one such as "P:5" is kept whole; an id
+			// that fails to parse becomes 0.
+			if (sPermission.StartsWith("P:") == true && sPermission.Contains('.'))
 			{
-				// With no dot IndexOf is -1 and Substring throws; an id that fails to parse
-				// becomes 0.
 				int n = sPermission.IndexOf('.');
 				int.TryParse(sPermission.Substring(2, n - 2), out nProjId);
 				// The name keeps its leading dot, so Build can rejoin it unchanged.

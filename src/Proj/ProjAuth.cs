@@ -32,13 +32,17 @@ public class ProjAuthAttribute : AuthorizeAttribute
     /// </summary>
     public string Permissions => Roles;
 
+    private readonly string[] _arPermissions;
+
     /// <summary>
-    /// The project area scoping default true e.g. PW#=Permissions | ScopePW=?Permissions
+    /// The project area scoping default true e.g. PW#=Permissions | ScopePW=?Permissions; a named
+    /// Proj = false is set after the constructor and takes the prefix off again.
     /// </summary>
-    public bool Proj { get; set; } = true;
+    public bool Proj { get; set { field = value; if (!value) Roles = string.Join(",", _arPermissions); } } = true;
 
     public ProjAuthAttribute(params string[] arPermissions)
     {
+        _arPermissions = arPermissions;
         if (Proj)
         {
             // Each permission gets the "PW" prefix, e.g. ("E", "A") gives "PWE,PWA". No arguments

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 
 namespace Framework.Core.Proj;
 
-public class ProjectService<T, TDTO> : IProjectService<TDTO>
+public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
     where T : Project, new()
     where TDTO : ProjectDTO, new()
 {
@@ -96,7 +96,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>
             else
                 await _cookies.RemoveAsync("PROJ");
         }
-        catch { return; }
+        catch { }
 
         OnChanged?.Invoke(_current!);
     }

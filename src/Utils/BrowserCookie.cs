@@ -52,7 +52,7 @@ namespace Framework.Core.Utils
 
         public async Task SetValueAsync(System.Net.Cookie cookie)
         {
-            double dExpMins = (cookie.Expires - DateTime.UtcNow).TotalMinutes;
+            double dExpMins = (cookie.Expires.ToUniversalTime() - DateTime.UtcNow).TotalMinutes;
 
             await SetValueAsync(
                 cookie.Name,
@@ -76,7 +76,9 @@ namespace Framework.Core.Utils
                 {
                     string[] arCookies = sCookies.Split(';', StringSplitOptions.RemoveEmptyEntries);
 
+                    // a name given twice (other paths) keeps its first, most specific value
                     _cache = arCookies.Select(x => ExtractCookie(x))
+                        .DistinctBy(x => x.key)
                         .ToDictionary(x => x.key, x => x.value);
 
                     res = _cache;

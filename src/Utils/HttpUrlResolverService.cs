@@ -40,11 +40,14 @@ namespace Framework.Core.Utils
             string res = sRelPath;
             if (sRelPath.Contains(StorageRoot))
                 res = sRelPath.Replace(StorageRoot, string.Empty);
-            else if (sRelPath.Contains(ServerUrl))
+            else if (!string.IsNullOrEmpty(ServerUrl) && sRelPath.Contains(ServerUrl))
                 res = sRelPath.Replace(ServerUrl, string.Empty);
 
             res = res.TrimStart('/');
             res = res.TrimStart('\\');
+            // without a request there is no server to name: the path stays relative
+            if (string.IsNullOrEmpty(ServerUrl))
+                return res.Replace("\\", "/");
 
             Uri uri = new Uri(ServerUrl);
             if (bForcePort || (bForcePortForLocalhost && uri.IsLoopback))
@@ -63,7 +66,7 @@ namespace Framework.Core.Utils
 
             if (sUrl.Contains("~/P:"))
             {
-                int prefLen = sUrl.IndexOf('/', 3);
+                int prefLen = sUrl.IndexOf('/', sUrl.IndexOf("~/P:") + 3);
                 return sUrl.Substring(prefLen + 1);
             }
             else if (!string.IsNullOrEmpty(ServerUrl) && sUrl.Contains(ServerUrl))

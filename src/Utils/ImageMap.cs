@@ -1,5 +1,9 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Extensions.DependencyInjection;
 using System.Globalization;
 
 namespace Framework.Core.Utils
@@ -24,6 +28,11 @@ namespace Framework.Core.Utils
                 if (res.port == null)
                     return false;
 
+                // only the ports this app listens on are fetched from
+                var arAddresses = ctx.RequestServices.GetService<IServer>()?.Features.Get<IServerAddressesFeature>()?.Addresses;
+                if (arAddresses?.Any(x => BindingAddress.Parse(x).Port == int.Parse(res.port)) != true)
+                    return false;
+
                 return true;
             },
             (o) =>
@@ -38,12 +47,13 @@ namespace Framework.Core.Utils
                             string url = $"http://localhost:{res.port}" + res.file;
                             byte[] strm = await client.GetByteArrayAsync(url);
 
-                            ctx.Response.ContentType = "image/png";
+                            ctx.Response.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(res.file!, out var sType) ? sType : "image/png";
                             ctx.Response.Headers.Append("Cache-Control", $"public, max-age={CacheMaxAge}");
                             await ctx.Response.BodyWriter.WriteAsync(strm);
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            ctx.Response.StatusCode = (int)((e as HttpRequestException)?.StatusCode ?? System.Net.HttpStatusCode.BadGateway);
                         }
                     }
                 });

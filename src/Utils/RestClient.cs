@@ -37,9 +37,8 @@ namespace Framework.Core.Utils
 		{
 			get
 			{
-				// Once Abort has cancelled this source, every later token read returns the same
-				// cancelled token until Dispose clears it.
-				if (_cancelSource == null)
+				// A source that Abort or a timeout has cancelled is replaced, so later requests run.
+				if (_cancelSource == null || _cancelSource.IsCancellationRequested)
 					_cancelSource = new CancellationTokenSource();
 
 				if (CancelAfter.HasValue)
@@ -331,12 +330,12 @@ namespace Framework.Core.Utils
 			return Task.CompletedTask;
 		}
 		/// <summary>
-		/// While a request runs, disposal is deferred by setting AutoDispose; the send path then
-		/// disposes at its end.
+		/// While a request runs or holds the lock, disposal is deferred by setting AutoDispose; the
+		/// send path then disposes at its end.
 		/// </summary>
 		public void Dispose()
         {
-			if (IsRunning == true)
+			if (IsRunning == true || _mutex.CurrentCount == 0)
 			{
 				AutoDispose = true;
 				return;

@@ -87,5 +87,14 @@ public class DbTests
 
         Assert.False(new DBRecordUpdater().Sync(new Order { Id = 1, Name = "b", Title = "t2", Lines = { new Line { Id = 1, Qty = 5 } } },
                                                 new Order { Id = 1, Name = "b", Title = "t2", Lines = { new Line { Id = 1, Qty = 5 } } }));
+
+        // an edited list set to null removes the stored items; a stored list not loaded takes the edited one
+        upd = new DBRecordUpdater();
+        Assert.True(upd.Sync(new Order { Id = 1, Name = "b", Title = "t2", Lines = null! }, stored));
+        Assert.Empty(stored.Lines);
+        Assert.Equal([oldLines[0], edited.Lines[1]], upd.Removed);
+        upd = new DBRecordUpdater();
+        Assert.True(upd.Sync(edited, new Order { Id = 1, Name = "b", Title = "t2", Lines = null! }));
+        Assert.Equal([edited.Lines[1]], upd.Added);
     }
 }

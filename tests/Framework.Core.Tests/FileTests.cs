@@ -48,6 +48,12 @@ public class FileTests
         string[] arUrls = (await client.GetStringAsync("/url?path=usr/pic.png")).Split('|');
         Assert.Equal([$"~/P:{client.BaseAddress!.Port}/usr/pic.png", "usr/pic.png"], arUrls);
         Assert.Equal(png, await client.GetByteArrayAsync("/" + arUrls[0]));
+
+        // outside a request the path stays relative; a URL resolved below a page gives its path back
+        await using var scope = app.Services.CreateAsyncScope();
+        var urls = scope.ServiceProvider.GetRequiredService<IHttpUrlResolverService>();
+        Assert.Equal("usr/pic.png", urls.GetFullUrl("usr/pic.png"));
+        Assert.Equal("usr/pic.png", urls.GetLocalPath("/page/" + arUrls[0]));
     }
 
     [Fact]

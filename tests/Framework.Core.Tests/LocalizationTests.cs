@@ -16,7 +16,7 @@ public class LocalizationTests
         builder.Services.AddMLocalization();
         await using var app = builder.Build();
         app.UseRequestLocalization();
-        app.MapGet("/hello", (IMLocalizer loc) => loc["Hello"] + "|" + loc["Not translated"] + "|" + loc[new LngString("Bye") { ["de"] = "Tschüss" }]);
+        app.MapGet("/hello", (IMLocalizer loc) => loc["Hello"] + "|" + loc["Not translated"] + "|" + loc[new LngString("Bye") { ["de"] = "Tschüss" }] + "|" + loc["{braces} stay"]);
         var client = await app.ServeAsync();
 
         async Task<string> Get(string? sLanguage = null, string? sCookie = null)
@@ -28,10 +28,10 @@ public class LocalizationTests
                 req.Headers.Add("Cookie", sCookie);
             return await (await client.SendAsync(req)).Content.ReadAsStringAsync();
         }
-        Assert.Equal("Hello|Not translated|Bye", await Get());
-        Assert.Equal("Hello|Not translated|Bye", await Get("en"));
-        Assert.Equal("Hallo|Not translated|Tschüss", await Get("de"));
-        Assert.Equal("Hallo|Not translated|Tschüss", await Get(sCookie: "locale=c%3Dde%7Cuic%3Dde"));
+        Assert.Equal("Hello|Not translated|Bye|{braces} stay", await Get());
+        Assert.Equal("Hello|Not translated|Bye|{braces} stay", await Get("en"));
+        Assert.Equal("Hallo|Not translated|Tschüss|{braces} stay", await Get("de"));
+        Assert.Equal("Hallo|Not translated|Tschüss|{braces} stay", await Get(sCookie: "locale=c%3Dde%7Cuic%3Dde"));
     }
 
     [Fact]
@@ -40,6 +40,7 @@ public class LocalizationTests
         var a = new LngString("Hello") { ["de"] = "Hallo" };
         var b = new LngString("de", "Hallo") { ["en"] = "Hello" };
         Assert.Equal(a, b);
+        Assert.Single(new HashSet<LngString> { a, b });
         Assert.Equal(a, new LngString(a));
         Assert.NotEqual(a, new LngString("Hello"));
         Assert.NotEqual(a, new LngString("Hello") { ["de"] = "Servus" });

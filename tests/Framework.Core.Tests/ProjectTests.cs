@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Framework.Core.Proj;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
@@ -74,9 +75,14 @@ public class ProjectTests
             var own = await projects.CreateAsync(new ProjectDTO { Name = "jan's" });
             var user = (await sp.GetRequiredService<AuthenticationStateProvider>().GetAuthenticationStateAsync()).User;
             var policy = (await AuthorizationPolicy.CombineAsync(sp.GetRequiredService<IAuthorizationPolicyProvider>(), [new ProjAuthAttribute(ProjPermissions.Root)]))!;
-            async Task<bool> Allowed() => (await sp.GetRequiredService<IAuthorizationService>().AuthorizeAsync(user, policy)).Succeeded;
+            async Task<bool> Allowed(ClaimsPrincipal? other = null, AuthorizationPolicy? otherPolicy = null)
+                => (await sp.GetRequiredService<IAuthorizationService>().AuthorizeAsync(other ?? user, otherPolicy ?? policy)).Succeeded;
 
             Assert.False(await Allowed());
+            // without the project prefix the permission in any project passes; a dot-less project role holds none
+            var anyProj = (await AuthorizationPolicy.CombineAsync(sp.GetRequiredService<IAuthorizationPolicyProvider>(), [new ProjAuthAttribute(ProjPermissions.Root) { Proj = false }]))!;
+            Assert.True(await Allowed(otherPolicy: anyProj));
+            Assert.False(await Allowed(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Role, $"P:{own.Id}")], "jwt")), anyProj));
             await projects.SetCurrentAsync(own.Id);
             Assert.True(await Allowed());
             await projects.SetCurrentAsync(nForeign);

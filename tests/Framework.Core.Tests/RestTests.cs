@@ -36,6 +36,7 @@ public class RestTests : IAsyncLifetime
         });
         _app.MapGet("/secure", (HttpContext ctx) => ctx.Request.Cookies["token"] == "good" ? Results.Ok(new Item { Name = "secret" }) : Results.Unauthorized());
         _app.MapGet("/locked", () => Results.Unauthorized());
+        _app.MapGet("/slow", (CancellationToken ct) => Task.Delay(5000, ct));
         _app.MapGet("/fail", () => Results.Json(new RestExceptionDTO("Name", "bad"), statusCode: 400));
         _sUrl = (await _app.ServeAsync()).BaseAddress!.ToString().TrimEnd('/');
     }
@@ -54,6 +55,11 @@ public class RestTests : IAsyncLifetime
         // GET and DELETE carry no body
         using var client = new RestClient(_sUrl);
         await Assert.ThrowsAsync<Exception>(() => client.SendStringAsync("/items", RestMode.Get, new Item(), true, CancellationToken.None));
+        // an aborted request leaves the client usable
+        var slow = client.GetAsync<Item>("/slow");
+        await client.Abort();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => slow);
+        Assert.Equal("item6", (await client.GetAsync<Item>("/items", 6)).Name);
     }
 
     [Fact]

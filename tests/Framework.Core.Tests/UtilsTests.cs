@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using Xunit;
 
 namespace Framework.Core.Tests;
@@ -23,6 +24,8 @@ public class UtilsTests
         Assert.Equal("198.51.100.2", ctx.GetRemoteIPAddress());
         ctx.Connection.RemoteIpAddress = IPAddress.Parse("198.51.100.7");
         Assert.Equal("198.51.100.7", ctx.GetRemoteIPAddress());
+        ctx.Connection.RemoteIpAddress = IPAddress.Parse("2001:db8::7");
+        Assert.Equal("2001:db8::7", ctx.GetRemoteIPAddress());
 
         var ctrl = new RolesController { ControllerContext = new ControllerContext { HttpContext = ctx } };
         ctrl.SetCookie("k", "v", 10);
@@ -52,6 +55,19 @@ public class UtilsTests
         Assert.Equal("", await cookies.GetStringAsync("empty"));
         await cookies.RemoveAsync("n");
         Assert.False(await cookies.HasValueAsync("n"));
+
+        // document.cookie names a cookie twice when two paths hold it: the first, most specific, is read
+        var services = new ServiceCollection();
+        services.AddBrowserCookie();
+        services.AddSingleton<IJSRuntime>(new DocumentCookies("a=1; a=2"));
+        Assert.Equal("1", await services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<IBrowserCookie>().GetStringAsync("a"));
+    }
+
+    /// <summary>A browser whose document.cookie holds the given text.</summary>
+    class DocumentCookies(string sCookies) : IJSRuntime
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => ValueTask.FromResult((TValue)(object)sCookies);
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
     }
 
     [Fact]
