@@ -12,6 +12,7 @@ namespace Framework.Core.Utils
     {
         private const string StaticFileRedirector = "~/P:";
         private const int CacheMaxAge = 600;
+        private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
         /// <summary>
         /// *** CALL AFTER UseStaticFiles just in case ***
@@ -47,7 +48,7 @@ namespace Framework.Core.Utils
                             string url = $"http://localhost:{res.port}" + res.file;
                             byte[] strm = await client.GetByteArrayAsync(url);
 
-                            ctx.Response.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(res.file!, out var sType) ? sType : "image/png";
+                            ctx.Response.ContentType = ContentTypes.TryGetContentType(res.file!, out var sType) ? sType : "image/png";
                             ctx.Response.Headers.Append("Cache-Control", $"public, max-age={CacheMaxAge}");
                             await ctx.Response.BodyWriter.WriteAsync(strm);
                         }
