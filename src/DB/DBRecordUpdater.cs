@@ -88,7 +88,7 @@ namespace Framework.Core.DB
         {
           // Collections are matched by position, not by key: item n of the source is compared with
           // item n of the target list. A null source collection removes every target item.
-          if ((valS ?? valT) is not string && (valS ?? valT) is IEnumerable)
+          if ((valS ?? valT) is IEnumerable and not string)
           {
             var itS = ((IEnumerable) (valS ?? Array.Empty<object>())).GetEnumerator();
             if (valT is IList listT)
