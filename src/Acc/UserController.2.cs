@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Framework.Core.Controller;
+using Framework.Core.Utils;
 using Framework.Core.Auth;
 
 namespace Framework.Core.Acc;
@@ -21,7 +22,7 @@ public class UserController : ControllerBase {
         try {
             var c = await _userService.GetUserAsync(id);
             return c;
-        } catch {
+        } catch (RestException) {
             return BadRequest("User not found");
         }
     }

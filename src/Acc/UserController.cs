@@ -1,5 +1,6 @@
 using Framework.Core.Auth;
 using Framework.Core.Controller;
+using Framework.Core.Utils;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -18,7 +19,7 @@ public class UserController<T, TDTO>(IUserService<T, TDTO> userService) : Contro
         try {
             var usr = await _userService.GetUserAsync(id);
             return usr;
-        } catch {
+        } catch (RestException) {
             return BadRequest("User not found");
         }
     }

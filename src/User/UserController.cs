@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Framework.Core.Auth;
 using Framework.Core.Controller;
+using Framework.Core.Utils;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Mvc;
 
@@ -26,7 +27,7 @@ namespace Framework.Core.User
                 var retVal = await _userService.GetUserAsync(id);
                 return retVal;
             }
-            catch
+            catch (RestException)
             {
                 return BadRequest("User not found");
             }

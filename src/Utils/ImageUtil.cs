@@ -31,7 +31,7 @@ namespace Framework.Core.Utils
 
         public static Task<double> GetImageAspectRatioAsync(byte[] strm)
         {
-            using (var map = SKBitmap.Decode(strm))
+            using (var map = SKBitmap.Decode(strm) ?? throw new ArgumentException("No decodable image", nameof(strm)))
             {
                 return Task.FromResult((double)map.Width / map.Height);
             }

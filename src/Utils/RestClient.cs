@@ -264,27 +264,29 @@ namespace Framework.Core.Utils
 							client.OnRefreshTokenHandler = null;
 
 							// A failing refresh is swallowed so the original 401 response is
-							// reported below instead.
+							// reported below instead; an error of the retry itself is thrown.
+							bool bRefreshed = false;
 							try
 							{
-								if (await onRefresh(client) == true)
-								{
-									// Cookies are reloaded before the retry so a token set during
-									// the refresh reaches this client's jar.
-									await OnPreEvent();
-									_result = eMode switch
-									{
-										RestMode.Get => await _client.GetAsync(reqUri, cancelToken),
-										RestMode.Put => await _client.PutAsync(reqUri, content, cancelToken),
-										RestMode.Delete => await _client.DeleteAsync(reqUri, cancelToken),
-										_ => await _client.PostAsync(reqUri, content, cancelToken)
-									};
-								}
+								bRefreshed = await onRefresh(client) == true;
 							}
 							catch
 							{
 							}
 							client.Dispose();
+							if (bRefreshed)
+							{
+								// Cookies are reloaded before the retry so a token set during
+								// the refresh reaches this client's jar.
+								await OnPreEvent();
+								_result = eMode switch
+								{
+									RestMode.Get => await _client.GetAsync(reqUri, cancelToken),
+									RestMode.Put => await _client.PutAsync(reqUri, content, cancelToken),
+									RestMode.Delete => await _client.DeleteAsync(reqUri, cancelToken),
+									_ => await _client.PostAsync(reqUri, content, cancelToken)
+								};
+							}
 						}
 					}
 
