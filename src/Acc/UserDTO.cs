@@ -33,9 +33,9 @@ public class UserDTO {
         if (sId == null || !int.TryParse(sId, out var iId)) return default;
         var c = new T {
             Id = iId,
-            Name = claims.FirstOrDefault(x => x.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value,
-            Permissions = string.Join(",", claims.Where(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role").Select(x => x.Value)),
-            Email = claims.FirstOrDefault(x => x.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value,
+            Name = claims.FirstOrDefault(x => x.Type == ClaimTypes.Name)?.Value,
+            Permissions = string.Join(",", claims.Where(x => x.Type == ClaimTypes.Role).Select(x => x.Value)),
+            Email = claims.FirstOrDefault(x => x.Type == ClaimTypes.Email)?.Value,
             PictureUrl = claims.FirstOrDefault(x => x.Type == "picurl")?.Value
         };
         c.OnCreate(claims);
@@ -47,7 +47,7 @@ public class UserDTO {
     public virtual IEnumerable<Claim> GetClaims(IHttpUrlResolverService httpUrl) {
         var lst = new List<Claim> {
             new (ClaimTypes.NameIdentifier, Id.ToString()),
-            new ("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", Name!),
+            new (ClaimTypes.Name, Name!),
             new ("createdtime", CreatedTime.Ticks.ToString()),
             new ("updatedtime", UpdatedTime.Ticks.ToString())
         };
@@ -56,12 +56,12 @@ public class UserDTO {
             lst.Add(new("picurl", sPictureUrl));
         }
         if (string.IsNullOrEmpty(Password))
-            lst.Add(new("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/anonymous", string.Empty));
+            lst.Add(new(ClaimTypes.Anonymous, string.Empty));
         if (Permissions != null) {
-            lst.AddRange(Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", x)));
+            lst.AddRange(Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(x => new Claim(ClaimTypes.Role, x)));
         }
         if (Email != null)
-            lst.Add(new("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress", Email));
+            lst.Add(new(ClaimTypes.Email, Email));
         return lst;
     }
 }

@@ -251,7 +251,7 @@ public class UserService : IUserService {
         LogUtil.WriteInfo("[User] Refresh Token");
         var sToken = await _auth.GetToken(true);
         if (sToken is not null) {
-            using (var validator = ScopeDIHelperEx.GetScopeService<IJwtTokenValidator>(_sp)) {
+            using (var validator = _sp.GetScopeService<IJwtTokenValidator>()) {
                 var (_, bExpired) = await validator.Service.ValidateToken(sToken);
                 if (!bExpired)
                     return false;

@@ -384,11 +384,11 @@ public class UserService<T, TDTO> : IUserService<T, TDTO>, IUserServiceBase wher
 
 		var sRefresh = await _auth.GetToken(false);
 		var tokens = await _keyFactory.RefreshTokenAsync(sRefresh, sReqIP);
-		if (tokens.Item1 == null)
+		if (tokens.sToken == null)
 			return false;
-		await _browserCookie.SetValueAsync("PT", tokens.Item1, 60D * _fwtExpTime);
+		await _browserCookie.SetValueAsync("PT", tokens.sToken, 60D * _fwtExpTime);
 		if (sRefresh != null)
-			await _browserCookie.SetValueAsync("RT", tokens.Item2, 60D * 24 * _keyFactory.RefreshTTLDays);
+			await _browserCookie.SetValueAsync("RT", tokens.sRefreshToken, 60D * 24 * _keyFactory.RefreshTTLDays);
 
 		var acc = await _auth.GetUser();
 		if (acc != null)

@@ -97,7 +97,7 @@ public class KeyFactory : IKeyFactory
 
         RsaSecurityKey rsaKey = (await GetRSAKeyAsync(keyId, false))!;
 
-        SigningCredentials creds = new SigningCredentials(rsaKey, "RS256");
+        SigningCredentials creds = new SigningCredentials(rsaKey, SecurityAlgorithms.RsaSha256);
 
         // Important - new list will be created
         List<Claim> locClaims = claims.ToList();
@@ -159,7 +159,7 @@ public class KeyFactory : IKeyFactory
             throw new RestException(TokenExceptionKey, "Invalid token");
         }
 
-        var claimName = oldKey.Claims!.FirstOrDefault(x => JwtTokenUtil.MatchClaim(x, "name"));
+        var claimName = oldKey.Claims!.FirstOrDefault(x => x.MatchClaim("name"));
         string? sUserName = claimName?.Value;
 
         if (oldKey.IsExpired)
@@ -180,7 +180,7 @@ public class KeyFactory : IKeyFactory
         oldKey.ReplacedBy = newKey;
         newKey.PreviousKey = oldKey;
 
-        return ValueTuple.Create(sToken, newKey.Token);
+        return (sToken, newKey.Token);
     }
 
     // Return true, if token validated, but expired
@@ -252,7 +252,7 @@ public class KeyFactory : IKeyFactory
                     bExpired = ((token.ValidFrom > time) || (token.ValidTo < time));
                 }
 
-                return ValueTuple.Create(principal, bExpired);
+                return (principal, bExpired);
             }
             else
             {
@@ -285,7 +285,7 @@ public class KeyFactory : IKeyFactory
 
                 var user = new ClaimsPrincipal(new ClaimsIdentity(token.Claims, token.Header.Typ));
 
-                return ValueTuple.Create(user, bExpired);
+                return (user, bExpired);
             }
         }
         catch (Exception)

@@ -30,11 +30,11 @@ internal class MLocalizer : IMLocalizer {
     public MarkupString GetM(string sEngString, params object[] args) => new MarkupString(GetS(sEngString, args));
     [return: NotNullIfNotNull(nameof(sEngString))]
     public string? GetS(string sEngString, params object[] args) {
-        string? arg = GetRaw(sEngString);
-        if (arg == null) { return null; }
+        string? sText = GetRaw(sEngString);
+        if (sText == null) { return null; }
         // Without args the text is taken as it is; Format throws if the translation has more
         // placeholders than args given.
-        return new string((args.Length == 0 ? arg : string.Format(arg, args)).AsSpan());
+        return args.Length == 0 ? sText : string.Format(sText, args);
     }
     [return: NotNullIfNotNull(nameof(lngString))]
     public string? Get(LngString? lngString) => _locMgr.Get(lngString!);

@@ -102,24 +102,24 @@ public static class LogUtil {
 
         return pThis.ByExcludingRequestPath(x => {
             // Non-Information levels always stay in the log whatever the path.
-            if (x.Item4.Level != LogEventLevel.Information)         // Ignore warnings, errors, fatals
+            if (x.Level.Level != LogEventLevel.Information)         // Ignore warnings, errors, fatals
                 return false;
 
-            if ((x.Item3 != 200) && (x.Item3 != 304)) {             // Only responses w/ code 200 or 304
+            if ((x.StatusCode != 200) && (x.StatusCode != 304)) {             // Only responses w/ code 200 or 304
                 if (   (bBlazor)
-                    && (x.Item3 == 101)
-                    && (x.Item1.Contains("_blazor")))
+                    && (x.StatusCode == 101)
+                    && (x.RequestPath.Contains("_blazor")))
                     return true;                                    // As _blazor is a websocket server and creates an _blazor connection which is 101 and with a trailing GET which is 200
                 else
                     return false;
             }
 
             // Substring match means a path like "/api/swaggerTool" is also excluded.
-            if (arPaths.Any(y => x.Item1.Contains(y)))              // Exclude requests to Static Blazor web assets and folders holdng library elements
+            if (arPaths.Any(y => x.RequestPath.Contains(y)))              // Exclude requests to Static Blazor web assets and folders holdng library elements
                 return true;                                        // Will be skipped by logging
 
             // Only the bare root GET is dropped; other methods on "/" are kept.
-            if ((x.Item1 == "/") && (x.Item2 == "GET"))
+            if ((x.RequestPath == "/") && (x.RequestMethod == "GET"))
                 return true;                                        // e.g. UseRequestLogger Host request
 
             return false;

@@ -12,7 +12,7 @@ public static class SerilogEx {
     /// </summary>
     public static void AddLogger(this WebApplicationBuilder builder, Action<LoggerConfiguration>? onLoggerConfig = null, int retainedFileCountLimit = 14) {
 	    builder.Host.UseSerilog((ctx, srv, lc) => {
-		    var c = lc.ReadFrom.Configuration(ctx.Configuration)
+		    lc.ReadFrom.Configuration(ctx.Configuration)
 			             .ReadFrom.Services(srv)
                          .WriteTo.Console()                                 // Sinks, Serilog.Sinks.Console (p)
                             .Enrich.FromLogContext()                        // Enrich

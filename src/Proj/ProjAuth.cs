@@ -128,10 +128,9 @@ public class ProjAuthHandler : AuthorizationHandler<RolesAuthorizationRequiremen
                 bAnyProjSignedIn ??= arRoles.Any(x => x.StartsWith("P:"));
                 if (bAnyProjSignedIn.Value)
                 {
-                    // Matches when the requirement starts with the second part that
-                    // PermissionUtil.Extract returns for any user role. The result is dereferenced
-                    // without a null check.
-                    bMatch = arRoles.Select(x => PermissionUtil.Extract(x)!.Item2).Any(x => reqRole.StartsWith(x));
+                    // Matches when the requirement starts with the permission name that
+                    // PermissionUtil.Extract returns for any user role.
+                    bMatch = arRoles.Select(x => PermissionUtil.Extract(x).sPerm).Any(x => reqRole.StartsWith(x));
                     if (bMatch) break;
                 }
             }
