@@ -46,13 +46,13 @@ public class JwtOperationFilter : IOperationFilter
             .SelectMany(x => x!.Split(',', StringSplitOptions.RemoveEmptyEntries))
             .Distinct();
 
-        IEnumerable<DynamicAuthorizeAttribute> refreshPermissions = context.MethodInfo
+        IEnumerable<DynamicAuthorizeAttribute> dynamicAuthorizations = context.MethodInfo
             .GetCustomAttributes(true)
             .Union(context.MethodInfo.DeclaringType!.GetCustomAttributes(true))
             .OfType<DynamicAuthorizeAttribute>()
             .Distinct();
         
-        if (requiredScopes.Any() || requiredRoles.Any() || refreshPermissions.Any())
+        if (requiredScopes.Any() || requiredRoles.Any() || dynamicAuthorizations.Any())
         {
             operation.Responses ??= new OpenApiResponses();
             operation.Responses.TryAdd("401", new OpenApiResponse { Description = "Unauthorized" });

@@ -68,7 +68,7 @@ namespace Framework.Core.Controller
     }
 
     /// <summary>
-    /// Types without DynamicDbControllerAttribute throw; a second registration of one type is
+    /// Types without DynamicControllerAttribute throw; a second registration of one type is
     /// ignored, so its first route stays.
     /// </summary>
     public static void Register(Type ctrlInfo, string sRoute = null)

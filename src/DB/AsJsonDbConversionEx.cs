@@ -41,7 +41,7 @@ public static class AsJsonDbConversionEx {
         ValueComparer comparer = (ValueComparer)Activator.CreateInstance(
                                                                 tComparerType,
                                                                 BuildDelegateOf("IsEqual", propType),
-                                                                BuildDelegateOf("HasCode", propType),
+                                                                BuildDelegateOf("HashCode", propType),
                                                                 BuildDelegateOf("Snapshot", propType))!;
         // The comparer makes EF detect changes inside the object, not only reassignment of the
         // property.
@@ -106,7 +106,7 @@ public static class AsJsonDbConversionEx {
     static bool   IsEqual<T>(T x, T y) 
         => Serialize(x) == Serialize(y);
 
-    static int    HasCode<T>(T x) 
+    static int    HashCode<T>(T x) 
         => (x != null) ? Serialize(x).GetHashCode() : 0;
 
     /// <summary>

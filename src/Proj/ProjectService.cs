@@ -64,7 +64,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
         try
         {
             if(!_nProjCookieId.HasValue)
-                _nProjCookieId = await _cookies.GetValueAsync<int>("PROJ");
+                _nProjCookieId = await _cookies.GetValueAsync<int>(ProjAuth.CurProjKey);
             if (_nProjCookieId.HasValue && _nProjCookieId.Value != 0)
                 await SetCurrentAsync(_nProjCookieId.Value);
         }
@@ -92,9 +92,9 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
         {
             _nProjCookieId = nId;
             if (_current != null)
-                await _cookies.SetValueAsync("PROJ", _current.Id);
+                await _cookies.SetValueAsync(ProjAuth.CurProjKey, _current.Id);
             else
-                await _cookies.RemoveAsync("PROJ");
+                await _cookies.RemoveAsync(ProjAuth.CurProjKey);
         }
         catch { }
 
@@ -148,7 +148,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
         var usr = await _usrSrv.GetUserBaseModelAsync(req.Owner.Id);
 
         T? proj = null;
-        bool bVecUpdtd = false;
+        bool bUpdtd = false;
         using (var ctx = await _dbRepo.GetCtx())
         {
             await SimulatedLatency.Wait();
@@ -163,7 +163,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
             {
                 if (proj.Name != req.Name)
                 {
-                    bVecUpdtd = true;
+                    bUpdtd = true;
                     if (string.IsNullOrEmpty(req.Name))
                         throw new RestException("Name", "No project name specified");
 
@@ -172,13 +172,13 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
 
                 if (!string.Equals(proj.Description, req.Description))
                 {
-                    bVecUpdtd = true;
+                    bUpdtd = true;
                     proj.Description = req.Description;
                 }
 
                 if (proj.Owner.Id != req.Owner.Id)
                 {
-                    bVecUpdtd = true;
+                    bUpdtd = true;
                     await OnRemovePremissionAsync(proj);
                     ctx.DB.Update(proj.Owner);
 
@@ -191,8 +191,8 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
                 }
 
                 bool bChgd = await OnEditAsync(proj, req, ctx.DB);
-                bVecUpdtd = bVecUpdtd || bChgd;
-                if (bVecUpdtd)
+                bUpdtd = bUpdtd || bChgd;
+                if (bUpdtd)
                 {
                     ctx.DB.Update(proj);
                     await ctx.DB.SaveChangesAsync();
@@ -201,7 +201,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
 
         }
 
-        if (bVecUpdtd && Current != null && Current.Id == req.Id)
+        if (bUpdtd && Current != null && Current.Id == req.Id)
         {
             var conv = new DTOConverter();
             var dto = conv.Convert<TDTO>(proj!);
@@ -320,7 +320,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
     protected virtual Task OnAddPremissionAsync(T proj)
     {
         proj.Owner.Permissions = PermissionUtil.Add(proj.Owner.Permissions,
-            (".PX", proj.Id));
+            (ProjPermissions.Root, proj.Id));
         return Task.CompletedTask;
     }
 

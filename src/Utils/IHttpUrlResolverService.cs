@@ -13,11 +13,8 @@ namespace Framework.Core.Utils;
 #region interface
 public interface IHttpUrlResolverService{
   string ServerUrl{ get; }
-  /// <summary>
-  /// The attribute names sRelPath, but the parameter is sStoragePath.
-  /// </summary>
   [return: NotNullIfNotNull("sRelPath")]
-  string              GetFullUrl(string sStoragePath, bool bForcePort = true, bool bForcePortForLocalhost = true);
+  string              GetFullUrl(string sRelPath, bool bForcePort = true, bool bForcePortForLocalhost = true);
   string              GetLocalPath(string sUrl);
 }
 #endregion

@@ -70,12 +70,12 @@ namespace Framework.Core.Utils
             if (iPref < 0)
                 return (null, null);
 
-            int nolen = sPath.IndexOf('/', iPref + StaticFileRedirector.Length);
-            if (nolen < 0)
+            int iPortEnd = sPath.IndexOf('/', iPref + StaticFileRedirector.Length);
+            if (iPortEnd < 0)
                 return (null, null);
 
-            string sPort = sPath.Substring(iPref + StaticFileRedirector.Length, nolen - iPref - StaticFileRedirector.Length);
-            string sFile = sPath.Substring(nolen);
+            string sPort = sPath.Substring(iPref + StaticFileRedirector.Length, iPortEnd - iPref - StaticFileRedirector.Length);
+            string sFile = sPath.Substring(iPortEnd);
 
             if (!ushort.TryParse(sPort, NumberStyles.None, CultureInfo.InvariantCulture, out _))
                 return (null, null);

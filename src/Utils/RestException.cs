@@ -71,16 +71,16 @@ namespace Framework.Core.Utils
 			if (Errors.Count == 1)
 			{
 				sResult += $"{Errors.First().Key} = ";
-				foreach (var array in Errors.First().Value)
-					sResult += array + ", ";
+				foreach (var sMsg in Errors.First().Value)
+					sResult += sMsg + ", ";
 			}
 			else
 			{
 				foreach (var kp in Errors)
 				{
 					sResult += $"\r\n{kp.Key} = ";
-					foreach (var array in kp.Value)
-						sResult += array + ", ";
+					foreach (var sMsg in kp.Value)
+						sResult += sMsg + ", ";
 				}
 			}
 
