@@ -36,8 +36,7 @@ public class AuthStateProvider : AuthenticationStateProvider, ITokenProvider {
             await _browserCookie.RemoveAsync("PT");
             await _browserCookie.RemoveAsync("RT");
         }
-        var authState = BuildAuthState();
-        NotifyAuthenticationStateChanged(authState);
+        NotifyAuthenticationStateChanged(BuildAuthState());
     }
 
     public Task<string?> GetCurrentToken() => GetToken(true);
@@ -49,8 +48,7 @@ public class AuthStateProvider : AuthenticationStateProvider, ITokenProvider {
             return _sTokenCache;
         if (!bToken && _sRefreshTokenCache is not null)
             return _sRefreshTokenCache;
-        var res = await ReadToken(bToken);
-        return res;
+        return await ReadToken(bToken);
     }
 
     private async Task<string?> ReadToken(bool bToken) {
@@ -67,33 +65,30 @@ public class AuthStateProvider : AuthenticationStateProvider, ITokenProvider {
     /// This method is called by the Router component to obtain the authentication state
     /// </summary>
     public override async Task<AuthenticationState> GetAuthenticationStateAsync() {
-        var res = await BuildAuthState();
-        return res;
+        return await BuildAuthState();
     }
 
     internal async Task<UserDTO?> GetUser() {
         var principal = await GetPrincipal();
-        UserDTO? res = principal != null
+        return principal != null
             ? UserDTO.Create<UserDTO>(principal.Claims)
             : null;
-        return res;
     }
 
     internal async Task<ClaimsPrincipal?> GetPrincipal() {
         var sToken = await GetToken(true);
         if (sToken is null)
             return null;
-        var (principal, bExpired) = await _keyFactory.ValidateAsync(
+        var (principal, _) = await _keyFactory.ValidateAsync(
             sToken, _sIssuer, null, null, true);
         return principal;
     }
 
     async Task<AuthenticationState> BuildAuthState() {
         var principal = await GetPrincipal();
-        var authState = principal switch {
+        return principal switch {
             not null => new AuthenticationState(principal),
             _ => _anonymous
         };
-        return authState;
     }
 }

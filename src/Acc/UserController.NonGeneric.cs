@@ -20,8 +20,7 @@ public class UserController : ControllerBase {
     [DynamicAuthorize]
     public async Task<ActionResult<UserDTO>> Get(int id) {
         try {
-            var c = await _userService.GetUserAsync(id);
-            return c;
+            return await _userService.GetUserAsync(id);
         } catch (RestException) {
             return BadRequest("User not found");
         }

@@ -17,8 +17,7 @@ public class UserController<T, TDTO>(IUserService<T, TDTO> userService) : Contro
     [DynamicAuthorize]
     public async Task<ActionResult<TDTO>> Get(int id) {
         try {
-            var usr = await _userService.GetUserAsync(id);
-            return usr;
+            return await _userService.GetUserAsync(id);
         } catch (RestException) {
             return BadRequest("User not found");
         }

@@ -227,8 +227,7 @@ public class UserService : IUserService {
     public async Task<User?> GetUserModelAsync(int nId) {
         using (DbCtxLocker<DynamicDbContext> ctx = await _dbRepo.GetCtx()) {
             await SimulatedLatency.Wait();
-            User? retVal = await ctx.DB.GetTbl<User>().FirstOrDefaultAsync(x => x.Id == nId);
-            return retVal;
+            return await ctx.DB.GetTbl<User>().FirstOrDefaultAsync(x => x.Id == nId);
         }
     }
 
@@ -279,8 +278,7 @@ public class UserService : IUserService {
             return null;
         var bytes = System.Text.Encoding.Unicode.GetBytes(sPassword);
         var hash = System.Security.Cryptography.SHA256.Create().ComputeHash(bytes);
-        var hashed = Convert.ToBase64String(hash);
-        return hashed;
+        return Convert.ToBase64String(hash);
     }
 
     async Task SetTokenAsync(UserDTO? user) {

@@ -338,8 +338,7 @@ public class UserService<T, TDTO> : IUserService<T, TDTO>, IUserServiceBase wher
 		var qry = ctx.DB.GetTbl<T>()
 			.Where(x => x.Id == nId);
 		qry = OnGetUser(qry);
-		var usr = await qry.FirstOrDefaultAsync();
-		return usr;
+		return await qry.FirstOrDefaultAsync();
 	}
 
 	public async Task<User?> GetUserBaseModelAsync(int nId)

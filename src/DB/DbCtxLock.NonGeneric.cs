@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Framework.Core.DB;
 
 namespace Framework.Core.DB;
 

@@ -1,4 +1,3 @@
-using Framework.Core.Logger;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;

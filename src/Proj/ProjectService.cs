@@ -206,8 +206,7 @@ public class ProjectService<T, TDTO> : IProjectService<TDTO>, IDisposable
             var conv = new DTOConverter();
             var dto = conv.Convert<TDTO>(proj!);
 
-            bool b = await OnSetCurrentAsync(dto);
-            if (!b)
+            if (!await OnSetCurrentAsync(dto))
                 dto = null;
             _current = dto;
             await _usrSrv.UpdtCurrent();

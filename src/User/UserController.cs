@@ -24,8 +24,7 @@ namespace Framework.Core.User
         {
             try
             {
-                var retVal = await _userService.GetUserAsync(id);
-                return retVal;
+                return await _userService.GetUserAsync(id);
             }
             catch (RestException)
             {
