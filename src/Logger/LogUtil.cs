@@ -104,7 +104,7 @@ public static class LogUtil {
             if (x.Level.Level != LogEventLevel.Information)         // Ignore warnings, errors, fatals
                 return false;
 
-            if ((x.StatusCode != 200) && (x.StatusCode != 304)) {             // Only responses w/ code 200 or 304
+            if ((x.StatusCode != 200) && (x.StatusCode != 304)) {   // Only responses w/ code 200 or 304
                 if (   (bBlazor)
                     && (x.StatusCode == 101)
                     && (x.RequestPath.Contains("_blazor")))
@@ -114,7 +114,7 @@ public static class LogUtil {
             }
 
             // Substring match means a path like "/api/swaggerTool" is also excluded.
-            if (arPaths.Any(y => x.RequestPath.Contains(y)))              // Exclude requests to Static Blazor web assets and folders holdng library elements
+            if (arPaths.Any(y => x.RequestPath.Contains(y)))        // Exclude requests to Static Blazor web assets and folders holdng library elements
                 return true;                                        // Will be skipped by logging
 
             // Only the bare root GET is dropped; other methods on "/" are kept.
